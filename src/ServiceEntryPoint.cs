@@ -1,0 +1,20 @@
+using System.ServiceModel;
+using System.ServiceModel.Configuration;
+using System.ServiceProcess;
+using Serilog.Events;
+using JaldeMex.SutContracts;
+
+/// <summary>
+/// this class is container for whole sut service application.
+/// Services are main part of the class.
+/// </summary>
+internal static class ServiceEntryPoint
+{
+    /// <summary>
+    /// Hands control to the Service Control Manager; Run blocks until the service stops.
+    /// </summary>
+    static void Main()
+    {
+        ServiceBase.Run(new SutWindowsService());
+    }
+}
