@@ -893,6 +893,12 @@ namespace JaldeMex.SutService {
         private sealed partial class CharacteristicTally
         {
             public Dictionary<string, int> ValueCounts = new Dictionary<string, int>();
+
+            public void TakeNewValue(string value)
+            {
+                ValueCounts.TryGetValue(value, out int count);
+                ValueCounts[value] = count + 1;
+            }
         }
     }
     #endregion
