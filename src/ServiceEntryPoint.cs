@@ -1,6 +1,8 @@
+using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using System.ServiceProcess;
+using Serilog;
 using Serilog.Events;
 using JaldeMex.SutContracts;
 
@@ -15,6 +17,10 @@ internal static class ServiceEntryPoint
     /// </summary>
     static void Main()
     {
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Is(LogEventLevel.Information)
+            .WriteTo.File(Path.Combine(SutGlobals.ServiceDataFolder, "SutService.log"))
+            .CreateLogger();
         ServiceBase.Run(new SutWindowsService());
     }
 }
