@@ -338,12 +338,11 @@ public sealed class SutDataStore : IDisposable
         // Returns false if the import fails or any single group fails; the remaining groups are
         // still attempted after a failure.
         List<GroupInfo> groups = null;
+        List<DataInfo> dataInfos = null;
         try
         {
-            // ImportArchive clears the live _groups and _dataInfos and reads GetDataFilePath, not
-            // the path passed in, so the in-memory state is replaced by the current data file
-            // here.
-            if (ImportArchive(GetBackupFilePath(), out DateTime archiveTime, ref groups)) // Import currrent archive
+            // Reads the archive into its own lists; the running period in memory stays as it is.
+            if (ImportArchive(GetBackupFilePath(), out DateTime archiveTime, ref groups, ref dataInfos)) // Import currrent archive
             {
                 uploaded = true;
 
@@ -826,17 +825,21 @@ public sealed class SutDataStore : IDisposable
     }
 
     /// <summary>
-    /// Keeps the in-memory state only on a successful import. ImportArchive has already cleared
-    /// _groups, so a failed or schema-mismatched load starts empty, dropping whatever was in
-    /// memory.
+    /// Keeps the in-memory state only on a successful import. _groups is cleared first, so a
+    /// failed or schema-mismatched load starts empty, dropping whatever was in memory.
     /// </summary>
     public void ReloadFromDisk()
     {
         Log.Information(StringTable.GetString41());
 
+        // Cleared before the file is read, so the next SaveDataFile appends to the entries loaded
+        // from disk.
+        _groups.Clear();
+        _dataInfos.Clear();
+
         DateTime archiveTime;
         List<GroupInfo> groups = null;
-        if (ImportArchive(GetDataFilePath(), out archiveTime, ref groups))
+        if (ImportArchive(GetDataFilePath(), out archiveTime, ref groups, ref _dataInfos))
         {
             ClearGroups();
             SetLastArchiveTime(archiveTime);
@@ -849,7 +852,7 @@ public sealed class SutDataStore : IDisposable
     /// <summary>
     /// Imports the result of a combined data file
     /// </summary>
-    private bool ImportArchive([Out] string path, out DateTime archiveTime, ref List<GroupInfo> groups) // Merges a combined data file 
+    private bool ImportArchive([Out] string path, out DateTime archiveTime, ref List<GroupInfo> groups, ref List<DataInfo> dataInfos) // Merges a combined data file 
     {
         bool imported = false;
         // Falls back to now when the file is missing or empty, so a fresh install starts its
@@ -859,13 +862,8 @@ public sealed class SutDataStore : IDisposable
 
         Log.Information(StringTable.GetString43() + path);
 
-        string dataFilePath = GetDataFilePath();
+        string dataFilePath = path;
         string uncompressedFilePath = GetUncompressedFilePath();
-
-        // Cleared before the file is read, so the next SaveDataFile appends to the entries loaded
-        // from disk.
-        _groups.Clear();
-        _dataInfos.Clear();
 
         if (File.Exists(dataFilePath))
         {
@@ -879,14 +877,14 @@ public sealed class SutDataStore : IDisposable
                     using (FileStream stream = new FileStream(uncompressedFilePath, FileMode.Open))
                     {
                         XmlSerializer serializer = new XmlSerializer(typeof(List<DataInfo>));
-                        _dataInfos = (List<DataInfo>)serializer.Deserialize(stream);
+                        dataInfos = (List<DataInfo>)serializer.Deserialize(stream);
 
-                        if (_dataInfos.Count > 0)
+                        if (dataInfos.Count > 0)
                         {
                             // The last entry is the most recent save; earlier entries are earlier
                             // snapshots of the same file.
-                            archiveTime = _dataInfos[_dataInfos.Count - 1]._LastArchiveTime; // Time stamp of the most recent archive
-                            string schemaVersion = _dataInfos[_dataInfos.Count - 1]._SchemaVersion;        // Archive schema version
+                            archiveTime = dataInfos[dataInfos.Count - 1]._LastArchiveTime; // Time stamp of the most recent archive
+                            string schemaVersion = dataInfos[dataInfos.Count - 1]._SchemaVersion;        // Archive schema version
                             // On a schema mismatch, nothing is imported and false is returned; the
                             // file stays on disk.
                             if (!schemaVersion.Equals(_schemaVersion, StringComparison.OrdinalIgnoreCase))
@@ -895,7 +893,7 @@ public sealed class SutDataStore : IDisposable
                             }
                             else
                             {
-                                groups = _dataInfos[_dataInfos.Count - 1]._GroupInfos;
+                                groups = dataInfos[dataInfos.Count - 1]._GroupInfos;
                                 Log.Information(StringTable.GetString46() + stopwatch.ElapsedMilliseconds.ToString() + StringTable.GetString39());
                                 imported = true;
                             }
