@@ -17,7 +17,7 @@ public class ServiceTests : StoreTest
         LeaveTestContext();
         windowsService.StartWithoutArguments();
 
-        Assert.True(Service.GetNumericProductValue(Selector, "saved", out double saved));
+        Assert.True(Service.GetNumericProductValue(Selector, "saved", out _));
         Assert.Equal(10000, Store.GetWorkerPollInterval());
         Assert.Equal(15000, Store.GetCleanupPollInterval());
         Assert.True(Store.IsBusy());
@@ -28,7 +28,7 @@ public class ServiceTests : StoreTest
         Service.SetNumericProductValue(Selector, "unsaved", 2);
         windowsService.Stop();
         Store.ReloadFromDisk();
-        Assert.True(Service.GetNumericProductValue(Selector, "unsaved", out double unsaved));
+        Assert.True(Service.GetNumericProductValue(Selector, "unsaved", out _));
     }
 
     [Fact]

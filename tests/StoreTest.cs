@@ -27,6 +27,7 @@ public abstract class StoreTest : IDisposable, ILogEventSink
     {
         SutGlobals.ServiceDataFolder = Path.Combine(Path.GetTempPath(), "sut-tests", Guid.NewGuid().ToString("N"));
         Store.ReloadFromDisk();
+        // A flush marks earlier tests' changes saved and sets the last save time to now.
         Store.SetNumericValue(Selector, "pending", 0);
         Store.FlushIfChanged();
         Store.ClearGroups();
