@@ -13,9 +13,12 @@ namespace JaldeMex.SesuDataCollectorBrick
 {
     public sealed class SesuDataCollector
     {
-        public SesuDataCollector(DirectoryInfo storageFolder, Guid productCode, string productVersion, IWebProxy proxy, ICredentials credentials)
+        /// <summary>
+        /// The service passes null for the last two, and the stand-in does not use them.
+        /// </summary>
+        public SesuDataCollector(DirectoryInfo storageFolder, Guid productCode, string productVersion, object unused1, object unused2)
         {
-            Profile = new SesuDataCollectorProfile(storageFolder, productCode, productVersion, proxy, credentials);
+            Profile = new SesuDataCollectorProfile(storageFolder, productCode, productVersion);
         }
 
         public SesuDataCollectorProfile Profile { get; }
@@ -26,16 +29,12 @@ namespace JaldeMex.SesuDataCollectorBrick
         private readonly string _entriesPath;
         private readonly Guid _productCode;
         private readonly string _productVersion;
-        private readonly IWebProxy _proxy;
-        private readonly ICredentials _credentials;
 
-        internal SesuDataCollectorProfile(DirectoryInfo storageFolder, Guid productCode, string productVersion, IWebProxy proxy, ICredentials credentials)
+        internal SesuDataCollectorProfile(DirectoryInfo storageFolder, Guid productCode, string productVersion)
         {
             _entriesPath = Path.Combine(storageFolder.FullName, "profile.txt");
             _productCode = productCode;
             _productVersion = productVersion;
-            _proxy = proxy;
-            _credentials = credentials;
         }
 
         public static string GetServerUrl() => ConfigurationManager.AppSettings["CollectorServerUrl"];
@@ -61,11 +60,6 @@ namespace JaldeMex.SesuDataCollectorBrick
                 + "&version=" + Uri.EscapeDataString(_productVersion);
             using (WebClient client = new WebClient())
             {
-                if (_proxy != null)
-                {
-                    client.Proxy = _proxy;
-                }
-                client.Credentials = _credentials;
                 client.Encoding = Encoding.UTF8;
                 client.UploadString(url, entries);
             }
