@@ -223,12 +223,12 @@ public sealed class SutDataStore : IDisposable
             Log.Information(StringTable.GetString14() + GetBackupFilePath());
             lock (_lock)
             {
+                // The archived groups and save history are dropped before the fresh file is
+                // written, so the new period starts empty in memory and on disk.
+                ClearGroups();
+                _dataInfos.Clear();
                 SaveDataFile();
             }
-            // ClearGroups runs outside _lock, so a Set call racing with it may be lost or hit a
-            // list being cleared. The groups that were just saved are dropped from memory, and the
-            // new period starts empty.
-            ClearGroups();
         }
         catch (Exception exc)
         {

@@ -58,5 +58,8 @@ public class DataFileTests : StoreTest
         Assert.True(File.Exists(SutDataStore.GetBackupFilePath()));
         Assert.True(File.Exists(SutDataStore.GetDataFilePath()));
         Assert.True(DateTime.Now - Service.GetLastArchiveTime() < TimeSpan.FromMinutes(1));
+
+        Store.ReloadFromDisk();
+        Assert.False(Service.GetNumericProductValue(Selector, "a", out _));
     }
 }
