@@ -15,8 +15,8 @@ using System.Threading;
 using System.Xml.Serialization;
 
 /// <summary>
-/// Process-wide singleton holding per-group product data; every mutation and every file write
-/// happens under _lock, while the read accessors and GetGroup walk _groups without it.
+/// Process-wide singleton holding per-group product data; every mutation, every file write and
+/// every walk of _groups by GetGroup and GetAllGroups happens under _lock.
 /// </summary>
 public sealed class SutDataStore : IDisposable
 {
@@ -434,19 +434,22 @@ public sealed class SutDataStore : IDisposable
     public GroupInfo GetGroup(GroupSelector selector, bool create)
     {
         GroupInfo group = null;
-        foreach (GroupInfo x in _groups)
+        lock (_lock)
         {
-            if (x.ProductCode == selector.ProductCode && x.GroupName.Equals(selector.GroupName, StringComparison.CurrentCultureIgnoreCase))
+            foreach (GroupInfo x in _groups)
             {
-                group = x;
-                break;
+                if (x.ProductCode == selector.ProductCode && x.GroupName.Equals(selector.GroupName, StringComparison.CurrentCultureIgnoreCase))
+                {
+                    group = x;
+                    break;
+                }
             }
-        }
 
-        if (group == null && create)
-        {
-            group = new GroupInfo(selector.ProductCode, selector.GroupName);
-            _groups.Add(group);
+            if (group == null && create)
+            {
+                group = new GroupInfo(selector.ProductCode, selector.GroupName);
+                _groups.Add(group);
+            }
         }
 
         if (group != null && create)
@@ -541,11 +544,14 @@ public sealed class SutDataStore : IDisposable
     public void GetAllGroups(out List<GroupSelector> selectors)
     {
         selectors = new List<GroupSelector>();
-        foreach (GroupInfo x in _groups)
+        lock (_lock)
         {
-            // The selector carries no version, because a group can hold several registered
-            // versions.
-            selectors.Add(new GroupSelector(x.ProductCode, null, x.GroupName)); // Version is NULL here
+            foreach (GroupInfo x in _groups)
+            {
+                // The selector carries no version, because a group can hold several registered
+                // versions.
+                selectors.Add(new GroupSelector(x.ProductCode, null, x.GroupName)); // Version is NULL here
+            }
         }
     }
 

@@ -2,6 +2,7 @@ using JaldeMex.SutContracts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 public class OperationTests : StoreTest
@@ -86,5 +87,23 @@ public class OperationTests : StoreTest
 
         Assert.False(Service.GetNumericProductValue(Selector, "s", out _));
         Assert.False(Service.GetRegisteredProductVersions(new GroupSelector(Guid.NewGuid(), "1.0", "group"), out _));
+    }
+
+    [Fact]
+    public void ReadOpsWhileAnotherCallerAddsGroupsDoNotThrow()
+    {
+        Thread adder = new Thread(() =>
+        {
+            for (int i = 0; i < 2000; i++)
+            {
+                Service.SetNumericProductValue(new GroupSelector(Guid.NewGuid(), "1.0", "group"), "n", i);
+            }
+        });
+        adder.Start();
+        while (adder.IsAlive)
+        {
+            Service.GetGroupSelectors(out _);
+            Service.GetNumericProductValue(Selector, "n", out _);
+        }
     }
 }
