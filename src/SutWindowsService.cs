@@ -137,7 +137,7 @@ public sealed class SutWindowsService : ServiceBase
             serviceHost.Close();
         }
         catch (Exception exception) {
-            Log.Error(StringTable.GetString112(), exception);
+            Log.Error(exception, StringTable.GetString112());
         }
     }
 
