@@ -738,8 +738,7 @@ namespace JaldeMex.SutService {
                     // numeric values
                     foreach (KeyValuePair<string, double> value in this.NumericProductValues)
                     {
-                        var numericValue = (Double)value.Value;
-                        var convertedNumericValue = numericValue.ToString(StringTable.GetString63(), formatInfo);
+                        var convertedNumericValue = value.Value.ToString(StringTable.GetString63(), formatInfo);
                         WriteProfileEntry(sdc, this.GroupName, value.Key, convertedNumericValue);
                         Log.Debug(StringTable.GetString64(), this.GroupName, value.Key, convertedNumericValue);
                     }
@@ -747,21 +746,16 @@ namespace JaldeMex.SutService {
                     // counter values
                     foreach (KeyValuePair<string, double> counter in this.ProductCounters)
                     {
-                        var counterValue = (Double)counter.Value;
-                        var convertedCounterValue = counterValue.ToString(StringTable.GetString63(), formatInfo);
+                        var convertedCounterValue = counter.Value.ToString(StringTable.GetString63(), formatInfo);
                         WriteProfileEntry(sdc, this.GroupName, counter.Key, convertedCounterValue);
                         Log.Debug(StringTable.GetString65(), this.GroupName, counter.Key, convertedCounterValue);
                     }
                     // minmaxavg values
                     foreach (KeyValuePair<string, MinMaxAvgNou> value in this.ProductMinMaxAvgValues)
                     {
-                        var min = (Double)value.Value.Min;
-                        var max = (Double)value.Value.Max;
-                        var avg = (Double)value.Value.Avg;
-
-                        var convertedMin = min.ToString(StringTable.GetString63(), formatInfo);
-                        var convertedMax = max.ToString(StringTable.GetString63(), formatInfo);
-                        var convertedAvg = avg.ToString(StringTable.GetString63(), formatInfo);
+                        var convertedMin = value.Value.Min.ToString(StringTable.GetString63(), formatInfo);
+                        var convertedMax = value.Value.Max.ToString(StringTable.GetString63(), formatInfo);
+                        var convertedAvg = value.Value.Avg.ToString(StringTable.GetString63(), formatInfo);
 
                         // Each min/max/average name becomes four entries, the name plus one suffix
                         // each for min, max, avg and update count.
@@ -831,20 +825,16 @@ namespace JaldeMex.SutService {
                     }
                     else
                     {
-                        productValueHolder = new MinMaxAvgNou((Double)productValueName.Value);
+                        productValueHolder = new MinMaxAvgNou(productValueName.Value);
                         allValues.Add(productValueName.Key, productValueHolder);
                     }
                 }
             }
             foreach (KeyValuePair<string, MinMaxAvgNou> value in allValues)
             {
-                var min = (Double)value.Value.Min;
-                var max = (Double)value.Value.Max;
-                var avg = (Double)value.Value.Avg;
-
-                var convertedMin = min.ToString(StringTable.GetString63(), formatInfo);
-                var convertedMax = max.ToString(StringTable.GetString63(), formatInfo);
-                var convertedAvg = avg.ToString(StringTable.GetString63(), formatInfo);
+                var convertedMin = value.Value.Min.ToString(StringTable.GetString63(), formatInfo);
+                var convertedMax = value.Value.Max.ToString(StringTable.GetString63(), formatInfo);
+                var convertedAvg = value.Value.Avg.ToString(StringTable.GetString63(), formatInfo);
 
                 var convertedNofUcpdates = value.Value.NumberOfUpdates.ToString();
                 WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString66(), convertedMin);
