@@ -433,7 +433,7 @@ namespace JaldeMex.SutService {
     /// of one product
     /// </summary>
     [Serializable]
-    public sealed partial class GroupInfo
+    public sealed class GroupInfo
     {
         /// <summary>
         /// empty ctor is needed for xml serializing
@@ -583,13 +583,13 @@ namespace JaldeMex.SutService {
         /// <summary>
         /// On a miss the out value is null.
         /// </summary>
-        internal bool TryGetProductMinMaxAvgValue(string productMinMaxAvgNou, ref MinMaxAvgNou productValue)
+        internal bool TryGetProductMinMaxAvgValue(string minMaxAvgName, ref MinMaxAvgNou productValue)
         {
             bool success = false;
             productValue = null;
-            if (this.ProductMinMaxAvgValues.ContainsKey(productMinMaxAvgNou))
+            if (this.ProductMinMaxAvgValues.ContainsKey(minMaxAvgName))
             {
-                productValue = this.ProductMinMaxAvgValues[productMinMaxAvgNou];
+                productValue = this.ProductMinMaxAvgValues[minMaxAvgName];
                 success = true;
             }
 
@@ -710,7 +710,7 @@ namespace JaldeMex.SutService {
                     SesuDataCollector sdc = new SesuDataCollector(
                         new DirectoryInfo(
                             Path.Combine(
-                                JaldeMex.SutContracts.SutGlobals.FncStorageFolder,
+                                SutGlobals.FncStorageFolder,
                                 this.ProductCode.ToString(StringTable.GetString60())
                             )
                         ),
@@ -759,12 +759,12 @@ namespace JaldeMex.SutService {
 
                         // Each min/max/average name becomes four entries, the name plus one suffix
                         // each for min, max, avg and update count.
-                        var convertedNofUcpdates = value.Value.NumberOfUpdates.ToString();
+                        var convertedNumberOfUpdates = value.Value.NumberOfUpdates.ToString();
                         WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString66(), convertedMin);
                         WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString67(), convertedMax);
                         WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString68(), convertedAvg);
-                        WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString69(), convertedNofUcpdates);
-                        Log.Debug(StringTable.GetString70(), this.GroupName, value.Key, convertedMin, convertedMax, convertedAvg, convertedNofUcpdates);
+                        WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString69(), convertedNumberOfUpdates);
+                        Log.Debug(StringTable.GetString70(), this.GroupName, value.Key, convertedMin, convertedMax, convertedAvg, convertedNumberOfUpdates);
                     }
 
                     // Application data is sent as totals over all applications, not per
@@ -816,17 +816,17 @@ namespace JaldeMex.SutService {
             MinMaxAvgNou productValueHolder;
             foreach (ApplicationInfo application in this.ApplicationInfos.Values)
             {
-                foreach (KeyValuePair<string, double> productValueName in application.ApplicationValues)
+                foreach (KeyValuePair<string, double> applicationValue in application.ApplicationValues)
                 {
-                    if (allValues.ContainsKey(productValueName.Key))
+                    if (allValues.ContainsKey(applicationValue.Key))
                     {
-                        productValueHolder = allValues[productValueName.Key];
-                        productValueHolder.TakeNewValue(productValueName.Value);
+                        productValueHolder = allValues[applicationValue.Key];
+                        productValueHolder.TakeNewValue(applicationValue.Value);
                     }
                     else
                     {
-                        productValueHolder = new MinMaxAvgNou(productValueName.Value);
-                        allValues.Add(productValueName.Key, productValueHolder);
+                        productValueHolder = new MinMaxAvgNou(applicationValue.Value);
+                        allValues.Add(applicationValue.Key, productValueHolder);
                     }
                 }
             }
@@ -836,14 +836,14 @@ namespace JaldeMex.SutService {
                 var convertedMax = value.Value.Max.ToString(StringTable.GetString63(), formatInfo);
                 var convertedAvg = value.Value.Avg.ToString(StringTable.GetString63(), formatInfo);
 
-                var convertedNofUcpdates = value.Value.NumberOfUpdates.ToString();
+                var convertedNumberOfUpdates = value.Value.NumberOfUpdates.ToString();
                 WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString66(), convertedMin);
                 WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString67(), convertedMax);
                 WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString68(), convertedAvg);
                 // The count suffix differs from the one used for product min/max/average values,
                 // so both kinds can share a value name without a clash.
-                WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString75(), convertedNofUcpdates);
-                Log.Debug(StringTable.GetString76(), this.GroupName, value.Key, convertedMin, convertedMax, convertedAvg, convertedNofUcpdates);
+                WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString75(), convertedNumberOfUpdates);
+                Log.Debug(StringTable.GetString76(), this.GroupName, value.Key, convertedMin, convertedMax, convertedAvg, convertedNumberOfUpdates);
             }
         }
 
@@ -858,29 +858,29 @@ namespace JaldeMex.SutService {
             // now add all those values to dictionary
             foreach (ApplicationInfo application in this.ApplicationInfos.Values)
             {
-                foreach (KeyValuePair<string, string> characteristicsName in application.ApplicationCharacteristics)
+                foreach (KeyValuePair<string, string> characteristic in application.ApplicationCharacteristics)
                 {
-                    if (!allValues.ContainsKey(characteristicsName.Key))
+                    if (!allValues.ContainsKey(characteristic.Key))
                     {
-                        allValues.Add(characteristicsName.Key, new CharacteristicTally());
+                        allValues.Add(characteristic.Key, new CharacteristicTally());
                     }
-                    allValues[characteristicsName.Key].TakeNewValue(characteristicsName.Value);
+                    allValues[characteristic.Key].TakeNewValue(characteristic.Value);
                 }
             }
 
             foreach (KeyValuePair<string, CharacteristicTally> value in allValues)
             {
-                foreach (KeyValuePair<string, int> decidedValue in value.Value.ValueCounts)
+                foreach (KeyValuePair<string, int> valueCount in value.Value.ValueCounts)
                 {
                     // Entry name is the characteristic name, a separator and the text itself, and
                     // the value is its count.
-                    WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString77() + decidedValue.Key, decidedValue.Value.ToString());
-                    Log.Debug(StringTable.GetString78(), this.GroupName, value.Key + StringTable.GetString77() + decidedValue.Key, decidedValue.Value);
+                    WriteProfileEntry(sdc, this.GroupName, value.Key + StringTable.GetString77() + valueCount.Key, valueCount.Value.ToString());
+                    Log.Debug(StringTable.GetString78(), this.GroupName, value.Key + StringTable.GetString77() + valueCount.Key, valueCount.Value);
                 }
             }
         }
 
-        private sealed partial class CharacteristicTally
+        private sealed class CharacteristicTally
         {
             public Dictionary<string, int> ValueCounts = new Dictionary<string, int>();
 
