@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Threading;
 using System.Xml.Serialization;
@@ -37,7 +36,7 @@ public sealed class SutDataStore : IDisposable
     private int _cleanupPollInterval = 3600000;
 
     private readonly object _lock = new object();
-    protected SutDataStore() { // very important: restrict constructor from external calls
+    private SutDataStore() { // very important: restrict constructor from external calls
         _groups = new List<GroupInfo>();
         _dataInfos = new List<DataInfo>();
 
@@ -295,7 +294,7 @@ public sealed class SutDataStore : IDisposable
                 if (File.Exists(GetBackupFilePath()))
                 {
                     Log.Information(StringTable.GetString20());
-                    if (SutDataStore.GetInstance().UploadArchive())
+                    if (UploadArchive())
                     {
                         Log.Information(StringTable.GetString21());
                         File.Delete(GetBackupFilePath());
@@ -858,7 +857,7 @@ public sealed class SutDataStore : IDisposable
     /// <summary>
     /// Imports the result of a combined data file
     /// </summary>
-    private bool ImportArchive([Out] string path, out DateTime archiveTime, ref List<GroupInfo> groups, ref List<DataInfo> dataInfos) // Merges a combined data file 
+    private bool ImportArchive(string path, out DateTime archiveTime, ref List<GroupInfo> groups, ref List<DataInfo> dataInfos) // Merges a combined data file 
     {
         bool imported = false;
         // Falls back to now when the file is missing or empty, so a fresh install starts its
@@ -868,14 +867,13 @@ public sealed class SutDataStore : IDisposable
 
         Log.Information(StringTable.GetString43() + path);
 
-        string dataFilePath = path;
         string uncompressedFilePath = GetUncompressedFilePath();
 
-        if (File.Exists(dataFilePath))
+        if (File.Exists(path))
         {
             try
             {
-                if (FileCompression.DecompressFile(dataFilePath, uncompressedFilePath))
+                if (FileCompression.DecompressFile(path, uncompressedFilePath))
                 {
                     Stopwatch stopwatch = new Stopwatch();
                     stopwatch.Start();
@@ -984,7 +982,7 @@ public sealed class SutDataStore : IDisposable
     /// <summary>
     /// Only disposes the workers; it does not stop their loops, so call StopWorkers first.
     /// </summary>
-    protected void DisposeResources(bool disposing)
+    private void DisposeResources(bool disposing)
     {
         if (!_disposed)
         {
