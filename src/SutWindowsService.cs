@@ -26,7 +26,7 @@ public sealed class SutWindowsService : ServiceBase
     /// <summary>
     /// Static, so the DoWork handler is added again if OnStart runs twice in one process.
     /// </summary>
-    private static readonly BackgroundWorker startTimer = new BackgroundWorker();
+    private static readonly BackgroundWorker pipeHostWorker = new BackgroundWorker();
 
     public void StartWithoutArguments() => this.OnStart(null);
     /// <summary>
@@ -34,10 +34,10 @@ public sealed class SutWindowsService : ServiceBase
     /// before any data is loaded.
     /// </summary>
     protected override void OnStart(string[] args) {
-        List<string> unsafe_dlls = IntegrityCheckForUsedDlls.DllIntegrityCheck();
-        if (unsafe_dlls.Count > 0) {
+        List<string> unsafeDlls = IntegrityCheckForUsedDlls.DllIntegrityCheck();
+        if (unsafeDlls.Count > 0) {
             Log.Fatal(StringTable.GetString93());
-            foreach (string dll in unsafe_dlls) {
+            foreach (string dll in unsafeDlls) {
                 Log.Information(StringTable.GetString94() + dll);
             }
             throw new FileLoadException(StringTable.GetString95());
@@ -58,8 +58,8 @@ public sealed class SutWindowsService : ServiceBase
         SutDataStore.GetInstance().StartWorkers();
 
         Log.Information(StringTable.GetString98());
-        SutWindowsService.startTimer.DoWork += StartTimerDoWork;
-        SutWindowsService.startTimer.RunWorkerAsync();
+        SutWindowsService.pipeHostWorker.DoWork += PipeHostWorkerDoWork;
+        SutWindowsService.pipeHostWorker.RunWorkerAsync();
     }
 
     protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
@@ -106,7 +106,7 @@ public sealed class SutWindowsService : ServiceBase
     /// If you brick me up, I'll become a WCF Service, which will create a WCF Pipe. Using this, people can get hold of
     /// the information they like to have.
     /// </summary>
-    private void StartTimerDoWork(object sender, DoWorkEventArgs e) {
+    private void PipeHostWorkerDoWork(object sender, DoWorkEventArgs e) {
         try {
             Log.Information(StringTable.GetString104());
 
@@ -121,8 +121,8 @@ public sealed class SutWindowsService : ServiceBase
             serviceHost = new ServiceHost(productDataService);
 
             // Transport security on the named pipe.
-            NetNamedPipeBinding pipeB = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
-            serviceHost.AddServiceEndpoint(typeof(ISutService), pipeB, sutPipeAddress);
+            NetNamedPipeBinding pipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
+            serviceHost.AddServiceEndpoint(typeof(ISutService), pipeBinding, sutPipeAddress);
 
             Log.Information(StringTable.GetString108() + sutPipeAddress + StringTable.GetString109());
 
