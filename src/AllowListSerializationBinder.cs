@@ -26,9 +26,9 @@ public sealed class AllowListSerializationBinder : SerializationBinder
                             {
                                 if (!typeName.StartsWith(StringTable.GetString89(), StringComparison.Ordinal))
                                 {
-                                    Log.Error(StringTable.GetString90() + typeName.ToString()); // Somebody is trying to slip in his own type
-                                    Log.Error(StringTable.GetString91() + assemblyName.ToString());
-                                    throw new ArgumentException(StringTable.GetString92() + typeName.ToString());
+                                    Log.Error(StringTable.GetString90() + typeName); // Somebody is trying to slip in his own type
+                                    Log.Error(StringTable.GetString91() + assemblyName);
+                                    throw new ArgumentException(StringTable.GetString92() + typeName);
                                 }
                             }
                         }
